@@ -482,7 +482,7 @@ namespace CyviVia.ManagementSuite.DBRepair
 					// still shows what is left in the database.
 					if(node != null && readyForRemove)
 					{ 
-						componentAttributeTree.Nodes.Remove(node);
+						node.Remove();
 					}
 					Cursor.Current = Cursors.Default;
 				}
@@ -595,7 +595,7 @@ namespace CyviVia.ManagementSuite.DBRepair
                 // reads it from the assembly's directory, so a snapshot is only picked up at the
                 // next start when both are the same folder.
                 string assemblyLocation = Directory.GetCurrentDirectory();
-                SnapShotFilePath = assemblyLocation + "\\DBRepairPreserve.txt";
+                SnapShotFilePath = Path.Combine(assemblyLocation, "DBRepairPreserve.txt");
                 StreamWriter sw = File.CreateText(SnapShotFilePath);
           
                 _metaObjAttrRelationsIDs.Clear();
@@ -652,9 +652,8 @@ namespace CyviVia.ManagementSuite.DBRepair
 
 		private void LoadPreserveList()
 		{
-			string directory = System.IO.Path.GetDirectoryName(Assembly.GetAssembly(this.GetType()).CodeBase);
-			directory = directory.Remove(0,6);
-            string path = directory + "\\DBRepairPreserve.txt";
+			string directory = System.IO.Path.GetDirectoryName(Assembly.GetAssembly(this.GetType()).Location);
+            string path = Path.Combine(directory, "DBRepairPreserve.txt");
 
             if (File.Exists(path))
             {
