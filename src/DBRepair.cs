@@ -591,10 +591,8 @@ namespace CyviVia.ManagementSuite.DBRepair
                 string message = string.Empty;             
 
                 Cursor.Current = Cursors.WaitCursor;
-                // The snapshot is written to the current working directory, while LoadPreserveList
-                // reads it from the assembly's directory, so a snapshot is only picked up at the
-                // next start when both are the same folder.
-                string assemblyLocation = Directory.GetCurrentDirectory();
+                // The snapshot is written to the assembly's directory, where LoadPreserveList reads it.
+                string assemblyLocation = Path.GetDirectoryName(Assembly.GetAssembly(this.GetType()).Location);
                 SnapShotFilePath = Path.Combine(assemblyLocation, "DBRepairPreserve.txt");
                 StreamWriter sw = File.CreateText(SnapShotFilePath);
           
@@ -602,7 +600,10 @@ namespace CyviVia.ManagementSuite.DBRepair
                 if(sw != null && componentAttributeTree.Nodes.Count > 0)
                 {
                     // Load the _metaObjAttrRelationsIDs array with the attribute paths
-                    PreserveMetaObjAttrRelationsID(componentAttributeTree.Nodes[0], "");
+                    foreach(TreeNode rootNode in componentAttributeTree.Nodes)
+                    {
+                        PreserveMetaObjAttrRelationsID(rootNode, "");
+                    }
                 }
                 foreach (string id in _metaObjAttrRelationsIDs)
                 {
@@ -642,10 +643,10 @@ namespace CyviVia.ManagementSuite.DBRepair
 				
 				TreeNodeInfo tag = (TreeNodeInfo)node.Tag;
 				// Only attribute nodes carry a MetaAttributesID above zero, so only attribute
-				// paths are recorded; component nodes are never written.
+				// paths are recorded, upper-cased as Remove compares them; component nodes are never written.
 				if(tag.MetaAttributesID > 0)
 				{
-					_metaObjAttrRelationsIDs.Add(parent);
+					_metaObjAttrRelationsIDs.Add(parent.ToUpper());
 				}
 			}
 		}

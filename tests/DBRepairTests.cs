@@ -103,19 +103,29 @@ namespace CyviVia.ManagementSuite.DBRepair.Tests
 		}
 
 		[Fact]
-		public void SnapshotWritesTheFirstRootsAttributePaths()
+		public void SnapshotWritesEveryRootsAttributePathsAndProtectsThem()
 		{
-			string snapshot = Path.Combine(Directory.GetCurrentDirectory(), "DBRepairPreserve.txt");
+			string directory = Directory.GetCurrentDirectory();
 			OpenTree();
 			_form.Show();
 			Timer timer = new Timer();
 			timer.Tick += new EventHandler(CloseMessageBox);
 			timer.Start();
-			Field<Button>("_preserveButton").PerformClick();
+			// Started from another folder, the snapshot still goes where the next start reads it.
+			Directory.SetCurrentDirectory(Path.GetTempPath());
+			try
+			{
+				Field<Button>("_preserveButton").PerformClick();
+			}
+			finally
+			{
+				Directory.SetCurrentDirectory(directory);
+			}
 			timer.Stop();
-			Assert.Equal(new string[] { "Computer.Hardware.Color", "Computer.Software.Version" }, File.ReadAllLines(snapshot));
+			Assert.Equal(new string[] { "COMPUTER.HARDWARE.COLOR", "COMPUTER.SOFTWARE.VERSION", "PRINTER.SIZE" }, File.ReadAllLines(_preservePath));
 			Assert.True(Field<LinkLabel>("lblFilePath").Visible);
-			File.Delete(snapshot);
+			_form.RemoveAll();
+			Assert.Equal("1000,1001,1002", Ids("METAOBJATTRRELATIONS"));
 		}
 
 		[Fact]
