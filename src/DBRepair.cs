@@ -28,7 +28,7 @@ namespace CyviVia.ManagementSuite.DBRepair
 		private System.ComponentModel.Container components = null;
 		private CyviViaDatabase _database = null;
 		private string language = "";
-		private ArrayList _metaObjAttrRelationsIDs = new ArrayList();
+		private ArrayList _preservedPaths = new ArrayList();
         private ArrayList _bnfWildcards = new ArrayList();
         private string SnapShotFilePath = string.Empty;
 		
@@ -525,7 +525,7 @@ namespace CyviVia.ManagementSuite.DBRepair
 					parent += ".";
 				}
 				// Paths are built as "Root.Child.Attribute" from node text, the same format
-				// PreserveMetaObjAttrRelationsID writes, so a renamed display name or a language
+				// PreserveAttributePaths writes, so a renamed display name or a language
 				// change stops a snapshot entry from matching.
 				parent += node.Text;
 				
@@ -537,7 +537,7 @@ namespace CyviVia.ManagementSuite.DBRepair
 				// A node is only deleted when every child was deleted and its own dotted path is
 				// neither listed in the snapshot nor matched by a wildcard; a preserved attribute
 				// therefore also keeps all its ancestor components in place.
-				if (readyForRemove && !_metaObjAttrRelationsIDs.Contains(parent.ToUpper()) && !Wildcard(parent.ToUpper()))
+				if (readyForRemove && !_preservedPaths.Contains(parent.ToUpper()) && !Wildcard(parent.ToUpper()))
 				{
 					Component component = new Component();
 					component.Database = _database;
@@ -596,18 +596,18 @@ namespace CyviVia.ManagementSuite.DBRepair
                 SnapShotFilePath = Path.Combine(assemblyLocation, "DBRepairPreserve.txt");
                 StreamWriter sw = File.CreateText(SnapShotFilePath);
           
-                _metaObjAttrRelationsIDs.Clear();
+                _preservedPaths.Clear();
                 if(sw != null && componentAttributeTree.Nodes.Count > 0)
                 {
-                    // Load the _metaObjAttrRelationsIDs array with the attribute paths
+                    // Load the _preservedPaths array with the attribute paths
                     foreach(TreeNode rootNode in componentAttributeTree.Nodes)
                     {
-                        PreserveMetaObjAttrRelationsID(rootNode, "");
+                        PreserveAttributePaths(rootNode, "");
                     }
                 }
-                foreach (string id in _metaObjAttrRelationsIDs)
+                foreach (string path in _preservedPaths)
                 {
-                    sw.WriteLine(id);
+                    sw.WriteLine(path);
                 }
                 sw.Close();
                 message = string.Format("Snapshot complete");
@@ -625,7 +625,7 @@ namespace CyviVia.ManagementSuite.DBRepair
             Cursor.Current = Cursors.Default;
 		}
 
-		private void PreserveMetaObjAttrRelationsID(TreeNode node, string parent)
+		private void PreserveAttributePaths(TreeNode node, string parent)
 		{
 			if(node != null)
 			{
@@ -638,7 +638,7 @@ namespace CyviVia.ManagementSuite.DBRepair
 				// Recursive call
 				foreach(TreeNode childNode in node.Nodes)
 				{
-					PreserveMetaObjAttrRelationsID(childNode, parent);
+					PreserveAttributePaths(childNode, parent);
 				}
 				
 				TreeNodeInfo tag = (TreeNodeInfo)node.Tag;
@@ -646,7 +646,7 @@ namespace CyviVia.ManagementSuite.DBRepair
 				// paths are recorded, upper-cased as Remove compares them; component nodes are never written.
 				if(tag.MetaAttributesID > 0)
 				{
-					_metaObjAttrRelationsIDs.Add(parent.ToUpper());
+					_preservedPaths.Add(parent.ToUpper());
 				}
 			}
 		}
@@ -661,7 +661,7 @@ namespace CyviVia.ManagementSuite.DBRepair
                 lblFilePath.Visible = true;
                 SnapShotFilePath = path;
                 StreamReader reader = File.OpenText(path);
-                _metaObjAttrRelationsIDs.Clear(); 
+                _preservedPaths.Clear(); 
                 string currentIndex = reader.ReadLine();
                 // Reading stops at the first empty line or end of file, so any entries after a
                 // blank line are ignored.
@@ -676,7 +676,7 @@ namespace CyviVia.ManagementSuite.DBRepair
                     }
                     else
                     {
-                        _metaObjAttrRelationsIDs.Add(currentIndex.ToUpper());
+                        _preservedPaths.Add(currentIndex.ToUpper());
                     }
                     currentIndex = reader.ReadLine();
                 }
