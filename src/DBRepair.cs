@@ -29,7 +29,7 @@ namespace CyviVia.ManagementSuite.DBRepair
 		private CyviViaDatabase _database = null;
 		private string language = "";
 		private ArrayList _preservedPaths = new ArrayList();
-        private ArrayList _bnfWildcards = new ArrayList();
+        private ArrayList _wildcards = new ArrayList();
         private string SnapShotFilePath = string.Empty;
 		
 		public DBRepair()
@@ -672,7 +672,7 @@ namespace CyviVia.ManagementSuite.DBRepair
                     // upper-cased.
                     if (currentIndex.StartsWith("!"))
                     {
-                        _bnfWildcards.Add(currentIndex.Substring(1).ToUpper());
+                        _wildcards.Add(currentIndex.Substring(1).ToUpper());
                     }
                     else
                     {
@@ -688,7 +688,7 @@ namespace CyviVia.ManagementSuite.DBRepair
 		{
 			bool found = false;
 
-			foreach(string wildcard in _bnfWildcards)
+			foreach(string wildcard in _wildcards)
 			{
 				if(parent.StartsWith(wildcard))
 					found = true;
