@@ -515,29 +515,29 @@ namespace CyviVia.ManagementSuite.DBRepair
 			}
 		}
 
-		private bool Remove(TreeNode node, string parent)
+		private bool Remove(TreeNode node, string path)
 		{
 			bool readyForRemove = true;
 			if(node != null)
 			{
-				if (parent.Length > 0)
+				if (path.Length > 0)
 				{
-					parent += ".";
+					path += ".";
 				}
 				// Paths are built as "Root.Child.Attribute" from node text, the same format
 				// PreserveAttributePaths writes, so a renamed display name or a language
 				// change stops a snapshot entry from matching.
-				parent += node.Text;
+				path += node.Text;
 				
 				foreach(TreeNode childNode in node.Nodes)
 				{
-					if(!Remove(childNode, parent))
+					if(!Remove(childNode, path))
 						readyForRemove = false;
 				}
 				// A node is only deleted when every child was deleted and its own dotted path is
 				// neither listed in the snapshot nor matched by a wildcard; a preserved attribute
 				// therefore also keeps all its ancestor components in place.
-				if (readyForRemove && !_preservedPaths.Contains(parent.ToUpper()) && !Wildcard(parent.ToUpper()))
+				if (readyForRemove && !_preservedPaths.Contains(path.ToUpper()) && !Wildcard(path.ToUpper()))
 				{
 					Component component = new Component();
 					component.Database = _database;
@@ -625,20 +625,20 @@ namespace CyviVia.ManagementSuite.DBRepair
             Cursor.Current = Cursors.Default;
 		}
 
-		private void PreserveAttributePaths(TreeNode node, string parent)
+		private void PreserveAttributePaths(TreeNode node, string path)
 		{
 			if(node != null)
 			{
-				if(parent.Length > 0)
+				if(path.Length > 0)
 				{
-					parent += ".";
+					path += ".";
 				}
-				parent += node.Text;
+				path += node.Text;
 				
 				// Recursive call
 				foreach(TreeNode childNode in node.Nodes)
 				{
-					PreserveAttributePaths(childNode, parent);
+					PreserveAttributePaths(childNode, path);
 				}
 				
 				TreeNodeInfo tag = (TreeNodeInfo)node.Tag;
@@ -646,7 +646,7 @@ namespace CyviVia.ManagementSuite.DBRepair
 				// paths are recorded, upper-cased as Remove compares them; component nodes are never written.
 				if(tag.MetaAttributesID > 0)
 				{
-					_preservedPaths.Add(parent.ToUpper());
+					_preservedPaths.Add(path.ToUpper());
 				}
 			}
 		}
@@ -662,35 +662,35 @@ namespace CyviVia.ManagementSuite.DBRepair
                 SnapShotFilePath = path;
                 StreamReader reader = File.OpenText(path);
                 _preservedPaths.Clear(); 
-                string currentIndex = reader.ReadLine();
+                string line = reader.ReadLine();
                 // Reading stops at the first empty line or end of file, so any entries after a
                 // blank line are ignored.
-                while (!String.IsNullOrEmpty(currentIndex))
+                while (!String.IsNullOrEmpty(line))
                 {
                     // A line starting with "!" is a prefix pattern: "!A.B" protects every path
                     // beginning with "A.B", matched case-insensitively because both sides are
                     // upper-cased.
-                    if (currentIndex.StartsWith("!"))
+                    if (line.StartsWith("!"))
                     {
-                        _wildcards.Add(currentIndex.Substring(1).ToUpper());
+                        _wildcards.Add(line.Substring(1).ToUpper());
                     }
                     else
                     {
-                        _preservedPaths.Add(currentIndex.ToUpper());
+                        _preservedPaths.Add(line.ToUpper());
                     }
-                    currentIndex = reader.ReadLine();
+                    line = reader.ReadLine();
                 }
                 reader.Close();
             }
 		}
 
-		private bool Wildcard(string parent)
+		private bool Wildcard(string path)
 		{
 			bool found = false;
 
 			foreach(string wildcard in _wildcards)
 			{
-				if(parent.StartsWith(wildcard))
+				if(path.StartsWith(wildcard))
 					found = true;
 			}
 
