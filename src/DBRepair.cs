@@ -106,7 +106,7 @@ namespace CyviVia.ManagementSuite.DBRepair
 
 		private TreeNode AddComponents(TreeNode node, int metaObjRelationsID)
 		{
-			string sql = string.Format("SELECT PARENTREL_IDN FROM METAOBJRELATIONS WHERE METAOBJRELATIONS_IDN = ?");
+			string sql = "SELECT PARENTREL_IDN FROM METAOBJRELATIONS WHERE METAOBJRELATIONS_IDN = ?";
 			int parentRelationsID = _database.ExecuteScalarP(sql, metaObjRelationsID);
 
 			TreeNode childNode = null;
@@ -588,8 +588,6 @@ namespace CyviVia.ManagementSuite.DBRepair
         {
             try
             {
-                string message = string.Empty;             
-
                 Cursor.Current = Cursors.WaitCursor;
                 // The snapshot is written to the assembly's directory, where LoadPreserveList reads it.
                 string assemblyLocation = Path.GetDirectoryName(Assembly.GetAssembly(this.GetType()).Location);
@@ -610,8 +608,7 @@ namespace CyviVia.ManagementSuite.DBRepair
                     sw.WriteLine(path);
                 }
                 sw.Close();
-                message = string.Format("Snapshot complete");
-                MessageBox.Show(message, "Database cleanup:",
+                MessageBox.Show("Snapshot complete", "Database cleanup:",
                                 MessageBoxButtons.OK,
                                 MessageBoxIcon.Information);
                 lblFilePath.Visible = true;
